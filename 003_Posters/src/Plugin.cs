@@ -93,9 +93,9 @@ public class Plugin : BaseUnityPlugin
         var sync = SyncedConfig.For(this);
         change = sync.Share(Config.Bind("Ship", "Change", Change.EachLanding,
             "When the ship's posters and tips change: each landing, or never (the same pictures every game)."),
-            Sync.Locked);
+            Sync.HostEnforced);
         mixGame = sync.Share(Config.Bind("Ship", "Include game posters", false,
-            "Keep the game's own poster and tips pictures in the mix."), Sync.Locked);
+            "Keep the game's own poster and tips pictures in the mix."), Sync.HostEnforced);
         // A host's change to either setting reshows the ship at once, with the seed already in
         // use.
         change.Changed += () => Ship(lastSeed);
