@@ -206,6 +206,8 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
+            // Binding the same setting again gives the entry bound first.
+            if (entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key) is ConfigEntry<T> bound) return bound;
             var entry = new ConfigEntry<T> { Definition = new ConfigDefinition(section, key), Description = configDescription };
             entry.Load(defaultValue);
             if (read.TryGetValue(section + "\n" + key, out var text))

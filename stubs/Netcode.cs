@@ -217,9 +217,10 @@ namespace Unity.Netcode
             peers[id] = new Peer(tcp);
             clients.Add(id);
             new Thread(() => Read(tcp, id, s)) { IsBackground = true }.Start();
-            // The empty name carries the joiner's id.
-            peers[id].Send("", BitConverter.GetBytes(id));
+            // What the host sends while synchronizing reaches the joiner before it is connected,
+            // which the empty name, carrying its id, then tells it.
             SceneManager.Raise(new SceneEvent { SceneEventType = SceneEventType.Synchronize, ClientId = id });
+            peers[id].Send("", BitConverter.GetBytes(id));
             OnClientConnectedCallback?.Invoke(id);
         }
 
