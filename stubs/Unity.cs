@@ -36,7 +36,7 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object o) => ((o as Component)?.gameObject ?? (GameObject)o).kept = true;
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object
-            => Engine.objects.ToArray().SelectMany(g => g.components.OfType<T>()).ToArray();
+            => Engine.objects.Where(g => g.activeSelf).SelectMany(g => g.components.OfType<T>()).ToArray();
     }
 
     public sealed class GameObject : Object
