@@ -169,7 +169,7 @@ namespace BepInEx.Configuration
             get => value;
             set
             {
-                if (Description.AcceptableValues != null) value = (T)Description.AcceptableValues.Clamp(value);
+                value = Clamp(value);
                 if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
                 this.value = value;
                 ConfigFile?.Save();
@@ -177,7 +177,9 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void Load(T loaded) => value = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(loaded) : loaded;
+        internal void Load(T loaded) => value = Clamp(loaded);
+
+        T Clamp(T v) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(v) : v;
     }
 
     public class ConfigFile : IEnumerable<ConfigEntryBase>

@@ -65,8 +65,8 @@ public class IngamePlayerSettings : MonoBehaviour
     {
         var display = Screen.mainWindowDisplayInfo;
         var mode = (FullScreenMode)value;
-        if (mode == FullScreenMode.Windowed) Screen.SetResolution(Screen.width, Screen.height, mode);
-        else Screen.SetResolution(display.width, display.height, mode);
+        bool windowed = mode == FullScreenMode.Windowed;
+        Screen.SetResolution(windowed ? Screen.width : display.width, windowed ? Screen.height : display.height, mode);
         Console.WriteLine($"Screen mode {mode}");
     }
 }

@@ -255,7 +255,8 @@ namespace Unity.Netcode
 
         internal void Send(ulong to, string name, byte[] data)
         {
-            if (IsServer ? peers.TryGetValue(to, out var peer) : (peer = server) != null && to == ServerClientId) peer.Send(name, data);
+            var peer = IsServer ? peers.GetValueOrDefault(to) : to == ServerClientId ? server : null;
+            peer?.Send(name, data);
         }
 
         sealed class Peer(TcpClient tcp)
