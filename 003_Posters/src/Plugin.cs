@@ -377,6 +377,8 @@ public class Plugin : BaseUnityPlugin
         // The one slot past the files means the game's own picture.
         if (pick == files.Length)
         {
+            // No file is wanted there now, so a download still running can't cover it.
+            wanted.Remove(material);
             material.mainTexture = game;
             return null;
         }
