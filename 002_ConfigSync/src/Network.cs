@@ -10,7 +10,7 @@ namespace ConfigSync;
 /// <summary>Sends one message per plugin that shares settings. Each message is a protocol version byte, the plugin's version, an int count, then for each setting a key (section, newline, key) and a TOML-syntax value.</summary>
 internal static class Network
 {
-    private const string Prefix = "tech.altevel.mortar.ConfigSync/";
+    private const string Prefix = MyPluginInfo.Id + "/";
     private const byte ProtocolVersion = 1;
 
     /// <summary>
@@ -64,9 +64,8 @@ internal static class Network
     private static void Listen(SyncedConfig config)
     {
         // Each handler is bound to its own plugin's sharing.
-        var own = config;
         manager.CustomMessagingManager.RegisterNamedMessageHandler(Prefix + config.Id,
-            (_, reader) => Receive(own, reader));
+            (_, reader) => Receive(config, reader));
     }
 
     private static void SceneEvent(SceneEvent sceneEvent)
@@ -102,11 +101,9 @@ internal static class Network
         try
         {
             using var writer = new FastBufferWriter(256, Allocator.Temp, MaxMessageBytes);
-            byte protocolVersion = ProtocolVersion;
-            writer.WriteValueSafe(protocolVersion);
+            writer.WriteValueSafe(ProtocolVersion);
             writer.WriteValueSafe(config.Version);
-            var count = config.Entries.Count;
-            writer.WriteValueSafe(count);
+            writer.WriteValueSafe(config.Entries.Count);
             foreach (var entry in config.Entries)
             {
                 writer.WriteValueSafe(entry.Key);
