@@ -211,12 +211,10 @@ public class Plugin : BaseUnityPlugin
             using var writer = new FastBufferWriter(256, Allocator.Temp, 1 << 20);
             // The layout is a count, then a network id and a file name for each painting; the
             // client reads it back in the same order.
-            int count = saved.Count;
-            writer.WriteValueSafe(in count);
+            writer.WriteValueSafe(saved.Count);
             foreach (var pair in saved)
             {
-                ulong spawn = pair.Key;
-                writer.WriteValueSafe(in spawn);
+                writer.WriteValueSafe(pair.Key);
                 writer.WriteValueSafe(pair.Value, false);
             }
             // Fragmented, since the list can be larger than one packet.
