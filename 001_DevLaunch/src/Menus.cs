@@ -125,7 +125,8 @@ static class Menus
         if (address != null)
         {
             // A join by address only works over the LAN transport.
-            if (!GameNetworkManager.Instance.disableSteam){
+            if (!GameNetworkManager.Instance.disableSteam)
+            {
                 Plugin.Log.LogWarning("--join needs LAN mode; online games are joined through Steam");
                 return;
             }
@@ -147,7 +148,7 @@ static class Menus
     // shutting it down, so a copy started before its host still gets in.
     static IEnumerator Join(MenuManager menu, string address)
     {
-        ((Component)Unity.Netcode.NetworkManager.Singleton).GetComponent<UnityTransport>().ConnectionData.Address = address;
+        Unity.Netcode.NetworkManager.Singleton.GetComponent<UnityTransport>().ConnectionData.Address = address;
 
         for (int attempt = 1; attempt <= JoinAttempts; attempt++)
         {
