@@ -1,4 +1,8 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using MonoMod.RuntimeDetour;
@@ -15,10 +19,10 @@ internal static class LethalConfigNotes
     /// Both instance and static members, public or not, because LethalConfig's members are looked
     /// up by name and some of them are internal or private.
     /// </summary>
-    private const System.Reflection.BindingFlags Hidden = System.Reflection.BindingFlags.Instance
-        | System.Reflection.BindingFlags.NonPublic
-        | System.Reflection.BindingFlags.Public
-        | System.Reflection.BindingFlags.Static;
+    private const BindingFlags AnyMember = BindingFlags.Instance
+        | BindingFlags.NonPublic
+        | BindingFlags.Public
+        | BindingFlags.Static;
 
     /// <summary>
     /// The hooks are kept in static fields so they stay alive, and the detours with them, for the
@@ -30,12 +34,12 @@ internal static class LethalConfigNotes
     private static Type managerType;
 
     // LethalConfig's controller for one entry: its config item and its tooltip.
-    private static System.Reflection.FieldInfo controllerItemField;
-    private static System.Reflection.FieldInfo tooltipField;
+    private static FieldInfo controllerItemField;
+    private static FieldInfo tooltipField;
 
-    private static System.Reflection.PropertyInfo entryProperty;
-    private static System.Reflection.PropertyInfo currentValueProperty;
-    private static System.Reflection.PropertyInfo originalValueProperty;
+    private static PropertyInfo entryProperty;
+    private static PropertyInfo currentValueProperty;
+    private static PropertyInfo originalValueProperty;
 
     /// <summary>
     /// Does nothing when LethalConfig or any member it needs is missing, so the integration stays
@@ -44,11 +48,11 @@ internal static class LethalConfigNotes
     public static void Attach()
     {
         var manager = Type.GetType("LethalConfig.LethalConfigManager, LethalConfig");
-        var generate = manager?.GetMethod("AutoGenerateMissingConfigsIfNeeded", Hidden);
+        var generate = manager?.GetMethod("AutoGenerateMissingConfigsIfNeeded", AnyMember);
         var item = Type.GetType("LethalConfig.ConfigItems.BaseConfigItem, LethalConfig");
-        entryProperty = item?.GetProperty("BaseConfigEntry", Hidden);
-        currentValueProperty = item?.GetProperty("CurrentBoxedValue", Hidden);
-        originalValueProperty = item?.GetProperty("OriginalBoxedValue", Hidden);
+        entryProperty = item?.GetProperty("BaseConfigEntry", AnyMember);
+        currentValueProperty = item?.GetProperty("CurrentBoxedValue", AnyMember);
+        originalValueProperty = item?.GetProperty("OriginalBoxedValue", AnyMember);
         if (manager == null || generate == null || entryProperty == null
             || currentValueProperty == null || originalValueProperty?.GetMethod == null) return;
         // Set only after the checks, so Push stays a no-op until the hooks exist.
@@ -88,8 +92,7 @@ internal static class LethalConfigNotes
             // The current value is copied from the original one so the page shows the host's value
             // and has no unsaved change.
             currentValueProperty.SetValue(item, originalValueProperty.GetValue(item));
-            var options = item.GetType().GetProperty(
-                "Options", Hidden)?.GetValue(item);
+            var options = item.GetType().GetProperty("Options", AnyMember)?.GetValue(item);
             var callback = options?.GetType().GetProperty("CanModifyCallback");
             if (callback != null && callback.GetValue(options) == null)
                 callback.SetValue(options, new Note(entry).For(callback.PropertyType));
@@ -100,14 +103,13 @@ internal static class LethalConfigNotes
     /// Yields each LethalConfig item whose entry is shared by some plugin, together with that
     /// sharing. Yields nothing when the mod list can't be read.
     /// </summary>
-    private static System.Collections.Generic.IEnumerable<(object, ISyncedEntry)> SharedItems(Type manager)
+    private static IEnumerable<(object, ISyncedEntry)> SharedItems(Type manager)
     {
-        var mods = manager.GetProperty("Mods", Hidden)?.GetValue(null) as System.Collections.IDictionary;
+        var mods = manager.GetProperty("Mods", AnyMember)?.GetValue(null) as IDictionary;
         if (mods == null) yield break;
         foreach (var page in mods.Values)
         {
-            var items = page.GetType().GetField("ConfigItems", Hidden)?.GetValue(page) as
-                        System.Collections.IEnumerable;
+            var items = page.GetType().GetField("ConfigItems", AnyMember)?.GetValue(page) as IEnumerable;
             if (items == null) continue;
             foreach (var item in items)
             {
@@ -141,10 +143,10 @@ internal static class LethalConfigNotes
         // If any member is missing, tooltips are left as LethalConfig makes them and the rest of
         // the integration still works.
         var controller = Type.GetType("LethalConfig.MonoBehaviours.Components.ModConfigController, LethalConfig");
-        controllerItemField = controller?.GetField("BaseConfigItem", Hidden);
-        tooltipField = controller?.GetField("tooltipTrigger", Hidden);
-        var appearance = controller?.GetMethod("UpdateAppearance", Hidden);
-        if (controllerItemField == null || tooltipField?.FieldType.GetField("tooltipText", Hidden) == null
+        controllerItemField = controller?.GetField("BaseConfigItem", AnyMember);
+        tooltipField = controller?.GetField("tooltipTrigger", AnyMember);
+        var appearance = controller?.GetMethod("UpdateAppearance", AnyMember);
+        if (controllerItemField == null || tooltipField?.FieldType.GetField("tooltipText", AnyMember) == null
             || appearance == null) return;
         appearanceHook = new Hook(appearance, new Action<Action<object>, object>((orig, self) =>
         {
@@ -157,7 +159,7 @@ internal static class LethalConfigNotes
                 // Entries the host doesn't decide keep LethalConfig's tooltip.
                 if (SyncedConfig.Find(entry)?.HostNote is not { } reason) return;
                 if (tooltipField.GetValue(self) is { } tooltip)
-                    tooltip.GetType().GetField("tooltipText", Hidden).SetValue(tooltip,
+                    tooltip.GetType().GetField("tooltipText", AnyMember).SetValue(tooltip,
                         "<b>Modifying this entry is currently disabled:</b>\n<b>" + reason + "</b>");
             }
             catch (Exception e)
@@ -182,21 +184,21 @@ internal static class LethalConfigNotes
         public Delegate For(Type delegateType)
         {
             var returns = delegateType.GetMethod("Invoke").ReturnType;
-            var reason = System.Linq.Expressions.Expression.Variable(typeof(string), "reason");
-            return System.Linq.Expressions.Expression.Lambda(
+            var reason = Expression.Variable(typeof(string), "reason");
+            return Expression.Lambda(
                 delegateType,
-                System.Linq.Expressions.Expression.Block(returns,
+                Expression.Block(returns,
                 [reason],
-                System.Linq.Expressions.Expression.Assign(reason,
-                    System.Linq.Expressions.Expression.Call(
-                        System.Linq.Expressions.Expression.Constant(this),
+                Expression.Assign(reason,
+                    Expression.Call(
+                        Expression.Constant(this),
                         nameof(Reason), null)),
-                System.Linq.Expressions.Expression.Condition(
-                    System.Linq.Expressions.Expression.Equal(
-                        reason, System.Linq.Expressions.Expression.Constant(null, typeof(string))),
-                    System.Linq.Expressions.Expression.Call(
+                Expression.Condition(
+                    Expression.Equal(
+                        reason, Expression.Constant(null, typeof(string))),
+                    Expression.Call(
                         returns, "True", null),
-                    System.Linq.Expressions.Expression.Call(
+                    Expression.Call(
                         returns, "False", null, reason)))).Compile();
         }
     }
