@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
@@ -31,7 +32,7 @@ public sealed class SyncedConfig
         Name = name;
         Version = version;
         // The sidecar sits beside the plugin's config file: "a.cfg" becomes "a.sync.json".
-        sidecarPath = System.IO.Path.ChangeExtension(configFilePath, ".sync.json");
+        sidecarPath = Path.ChangeExtension(configFilePath, ".sync.json");
     }
 
     internal static IEnumerable<SyncedConfig> All => all.Values;
@@ -103,8 +104,8 @@ public sealed class SyncedConfig
         json.Append("]}\n");
         var file = json.ToString();
         try
-        { if (!System.IO.File.Exists(sidecarPath) || System.IO.File.ReadAllText(sidecarPath) != file) System.IO.File.WriteAllText(sidecarPath, file); }
-        catch (System.IO.IOException e) { Log.Source?.LogWarning(Id + ": couldn't write " + sidecarPath + ": " + e.Message); }
+        { if (!File.Exists(sidecarPath) || File.ReadAllText(sidecarPath) != file) File.WriteAllText(sidecarPath, file); }
+        catch (IOException e) { Log.Source?.LogWarning(Id + ": couldn't write " + sidecarPath + ": " + e.Message); }
     }
 
     private static string Quote(string value) => "\"" + string.Concat(value.Select(c => c switch

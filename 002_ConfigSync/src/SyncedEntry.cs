@@ -40,7 +40,7 @@ public sealed class SyncedEntry<T> : ISyncedEntry
     /// <summary>Raised when <see cref="Value"/> changes.</summary>
     public event Action Changed;
 
-    BepInEx.Configuration.ConfigEntryBase ISyncedEntry.LocalEntry => Local;
+    ConfigEntryBase ISyncedEntry.LocalEntry => Local;
     object ISyncedEntry.HostValue => FromHost ? hostValue : null;
     string ISyncedEntry.HostText => hostText;
     string ISyncedEntry.HostNote => !FromHost ? null
@@ -49,12 +49,12 @@ public sealed class SyncedEntry<T> : ISyncedEntry
             : "You follow the host's recommendation of " + hostText +
               " while you're connected. Turn off \"Follow host recommendations\" in ConfigSync to use your own value.";
     string ISyncedEntry.LocalText => Local.Value is string text
-        ? text : BepInEx.Configuration.TomlTypeConverter.ConvertToString(Local.Value, typeof(T));
+        ? text : TomlTypeConverter.ConvertToString(Local.Value, typeof(T));
 
     void ISyncedEntry.Apply(string text)
     {
         var value = typeof(T) == typeof(string) ? (T)(object)text
-            : (T)BepInEx.Configuration.TomlTypeConverter.ConvertToValue(text, typeof(T));
+            : (T)TomlTypeConverter.ConvertToValue(text, typeof(T));
         // The entry's own acceptable values are the best definable limit, and no config editor can save a value outside them.
         if (Local.Description.AcceptableValues is { } limits) value = (T)limits.Clamp(value);
         var before = Value;
