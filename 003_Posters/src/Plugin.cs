@@ -2,6 +2,7 @@ using System.Collections;
 using System.Linq;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
@@ -102,10 +103,10 @@ public class Plugin : BaseUnityPlugin
         mixGame.Changed += () => Ship(lastSeed);
 
         hooks.Add(new Hook(
-            typeof(StartOfRound).GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public),
+            typeof(StartOfRound).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
             ShipLoaded));
         hooks.Add(new Hook(
-            typeof(StartOfRound).GetMethod("OnPlayerConnectedClientRpc", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public),
+            typeof(StartOfRound).GetMethod("OnPlayerConnectedClientRpc", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
             PlayerConnected));
         hooks.Add(new Hook(
             typeof(RoundManager).GetMethod("GenerateNewLevelClientRpc")!,
@@ -120,10 +121,10 @@ public class Plugin : BaseUnityPlugin
             ScrapSynced));
 
         hooks.Add(new Hook(
-            typeof(GameNetworkManager).GetMethod("SaveItemsInShip", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public),
+            typeof(GameNetworkManager).GetMethod("SaveItemsInShip", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
             ItemsSaved));
         hooks.Add(new Hook(
-            typeof(StartOfRound).GetMethod("LoadShipGrabbableItems", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public),
+            typeof(StartOfRound).GetMethod("LoadShipGrabbableItems", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public),
             ItemsLoaded));
     }
 
