@@ -27,9 +27,9 @@ public class Plugin : BaseUnityPlugin
         if (NetworkManager.Singleton != null) Network.Attach(NetworkManager.Singleton);
         LethalConfigNotes.Attach();
         // Hidden and kept across scene loads, so the notice component runs for the whole session.
-        var host = new GameObject("ConfigSync notices") { hideFlags = HideFlags.HideAndDontSave };
-        DontDestroyOnLoad(host);
-        host.AddComponent<Notice>();
+        var holder = new GameObject("ConfigSync notices") { hideFlags = HideFlags.HideAndDontSave };
+        DontDestroyOnLoad(holder);
+        holder.AddComponent<Notice>();
         Logger.LogInfo("ConfigSync " + MyPluginInfo.Version + " loaded");
     }
 }

@@ -83,11 +83,11 @@ public class Plugin : BaseUnityPlugin
         Log = Logger;
 
         // One hidden object that outlives scene loads runs the downloads and the file watcher.
-        var host = new GameObject($"{MyPluginInfo.Name} loader");
-        DontDestroyOnLoad(host);
-        host.hideFlags = HideFlags.HideAndDontSave;
-        runner = host.AddComponent<Loader>();
-        Watch.Start(host, Reload, Paths.PluginPath);
+        var holder = new GameObject($"{MyPluginInfo.Name} loader");
+        DontDestroyOnLoad(holder);
+        holder.hideFlags = HideFlags.HideAndDontSave;
+        runner = holder.AddComponent<Loader>();
+        Watch.Start(holder, Reload, Paths.PluginPath);
         Find();
         Log.LogInfo($"{MyPluginInfo.Name} {MyPluginInfo.Version} loaded {posters.Length} posters, {tips.Length} tips, {paintings.Length} paintings");
 
@@ -467,9 +467,9 @@ internal sealed class Watch : MonoBehaviour
     private System.Action<IReadOnlyCollection<string>> onChange = _ => { };
 
     // Asked for once, when the files have changed and been still a moment.
-    public static void Start(GameObject host, System.Action<IReadOnlyCollection<string>> onChange, params string[] dirs)
+    public static void Start(GameObject holder, System.Action<IReadOnlyCollection<string>> onChange, params string[] dirs)
     {
-        var watch = host.AddComponent<Watch>();
+        var watch = holder.AddComponent<Watch>();
         watch.onChange = onChange;
         foreach (var dir in dirs.Where(Directory.Exists))
         {
@@ -520,7 +520,7 @@ internal sealed class Watch : MonoBehaviour
 
     private void OnDestroy()
     {
-        // Stops the watchers' events once the host object is gone.
+        // Stops the watchers' events once the holder object is gone.
         foreach (var watcher in watchers) watcher.Dispose();
     }
 }
